@@ -49,7 +49,6 @@ namespace Eto.Forms
 
         public bool Visible
         {
-            get { return Native.Visible; }
             set { Native.Visible = value; }
         }
 
@@ -77,7 +76,6 @@ namespace Eto.Forms
 
         public string Title
         {
-            get { return Native.Text; }
             set { Native.Text = value; }
         }
 
@@ -133,7 +131,6 @@ namespace Eto.Forms
 
         public string Text
         {
-            get { return Native.Text; }
             set { Native.Text = value; }
         }
     }
@@ -147,21 +144,14 @@ namespace Eto.Forms
         {
         }
 
-        private WinForms.ProgressBar NativeBar
-        {
-            get { return (WinForms.ProgressBar)Native; }
-        }
-
         public int MaxValue
         {
-            get { return NativeBar.Maximum; }
-            set { NativeBar.Maximum = value; }
+            set { ((WinForms.ProgressBar)Native).Maximum = value; }
         }
 
         public int Value
         {
-            get { return NativeBar.Value; }
-            set { NativeBar.Value = value; }
+            set { ((WinForms.ProgressBar)Native).Value = value; }
         }
     }
 
@@ -186,7 +176,6 @@ namespace Eto.Forms
         // Interval in seconds
         public double Interval
         {
-            get { return timer.Interval / 1000.0; }
             set { timer.Interval = (int)(value * 1000); }
         }
 
@@ -274,7 +263,6 @@ namespace Eto.Forms
         // Shown as the dialog's description
         public string Title
         {
-            get { return dialog.Description; }
             set { dialog.Description = value; }
         }
 
