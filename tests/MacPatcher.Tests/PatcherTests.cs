@@ -265,7 +265,7 @@ namespace MacPatcher.Tests
                 {
                     string window = null;
                     Until(() => (window = Xdotool(["search", .. keys == null ? [] : new[] { "--onlyvisible" }, "--name", $"^{title}$"])) != "" || process.HasExited, 60);
-                    Assert.True(window != "", $"MacPatcher ended before the window \"{title}\"");
+                    Assert.True(window != "", $"No window \"{title}\" (MacPatcher ended: {process.HasExited})");
                     window = window.Split('\n')[0];
                     if (string.IsNullOrEmpty(keys))
                         continue;
