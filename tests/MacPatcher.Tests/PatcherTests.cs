@@ -153,6 +153,13 @@ namespace MacPatcher.Tests
             WriteUpdateDat("linux", outsideEntry: "../outside.txt");
             Run(("Browse For Folder", Personal), ("Update - Confirmation", Yes), ("Update - Error", Ok));
             Assert.False(File.Exists(Path.Combine(dir, "outside.txt")));
+
+            // An installed version that no pack starts from can't be patched
+            Install(home, 1);
+            File.WriteAllText(Path.Combine(home, "Game_Data/Managed/Assembly-CSharp.dll"), "unknown build");
+            WriteUpdateDat("linux");
+            Run(("Browse For Folder", Personal), ("Update - Confirmation", Yes), ("Update - Error", Ok));
+            Assert.Equal("unknown build", File.ReadAllText(Path.Combine(home, "Game_Data/Managed/Assembly-CSharp.dll")));
         }
 
         [Fact]

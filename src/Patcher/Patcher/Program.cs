@@ -787,7 +787,7 @@ namespace MacPatcher
 
             if (uptodate || startingPatchIndex == -1)
             {
-                patchingError = "uptodate";
+                patchingError = uptodate ? "uptodate" : string.Format("The installed version of {0} could not be identified, so no patch applies to it.", appName);
                 DoUpdateFinalEvents(); // hack-ish
                 return;
             }
