@@ -81,12 +81,21 @@ namespace MacPatcher.Tests
         }
 
         [Fact]
-        public void MacManifestTakesTheMacPacksAndEndsByItself()
+        public void MacManifestTakesTheMacPacksAndTheDefaultPathAndEndsByItself()
         {
+            // The Mac default path: the bundle in /Applications, here a link to the installation
             Install(home, 1, "mac");
             WriteUpdateDat("mac");
-
-            Run(("Browse For Folder", Personal), ("Update - Confirmation", Yes), ("Update - Complete", Ok));
+            Directory.CreateDirectory("/Applications");
+            Directory.CreateSymbolicLink("/Applications/Game.app", Path.Combine(home, "Game.app"));
+            try
+            {
+                Run(("Update - Confirmation", Yes), ("Update - Complete", Ok));
+            }
+            finally
+            {
+                File.Delete("/Applications/Game.app");
+            }
 
             Assert.Equal(Hashes(Game(3, "mac")), Files(home));
             Assert.True(IsExecutable(Path.Combine(home, "Game.app/Contents/MacOS/Game")));

@@ -76,7 +76,7 @@ namespace MacPatcher
                 }
                 else if (platform == PlatformInfo.Platforms.Mac)
                 {
-                    AppPath = "/Applications/" + appDir + ".app/";
+                    AppPath = "/Applications/";
                     HashFilePath = appDir + ".app/Contents/Data/Managed/Assembly-CSharp.dll";
                 }
                 else if (platform == PlatformInfo.Platforms.Linux)
@@ -716,7 +716,7 @@ namespace MacPatcher
                 }
                 else if (platform == PlatformInfo.Platforms.Mac)
                 {
-                    dialog.Title = string.Format("The installation path for {0} could not be determined. Please select the {1}.app bundle.", appName, appName);
+                    dialog.Title = string.Format("The installation path for {0} could not be determined. Please select the folder that holds the {1}.app bundle.", appName, appDir);
                 }
                 else if (platform == PlatformInfo.Platforms.Linux)
                 {
