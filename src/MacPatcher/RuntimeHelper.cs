@@ -18,6 +18,8 @@ namespace MacPatcher
                 string resourceName = "MacPatcher." + new AssemblyName(args.Name).Name + ".dll";
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
+                    if (stream == null)
+                        return null;
                     byte[] assemblyData = new byte[stream.Length];
                     stream.Read(assemblyData, 0, assemblyData.Length);
                     return Assembly.Load(assemblyData);

@@ -182,6 +182,11 @@ namespace MacPatcher.Tests
             Assert.NotEmpty(dlls);
             foreach (var dll in dlls)
                 Assert.Contains("MacPatcher." + Path.GetFileName(dll), resources);
+
+            // A name that is not embedded is left to the runtime to report as not found
+            var exe = System.Reflection.Assembly.LoadFrom(Path.Combine(ExeFolder, "MacPatcher.exe"));
+            exe.GetType("MacPatcher.RuntimeHelper").GetMethod("LoadEmbeddedAssemblies").Invoke(null, null);
+            Assert.Throws<FileNotFoundException>(() => System.Reflection.Assembly.Load("MacPatcher.NotEmbedded"));
         }
 
         #region Helpers
