@@ -266,9 +266,9 @@ namespace MacPatcher.Tests
                         manifest.Append($"{outsideEntry}|outside|{Md5(Text("outside"))}|0\r\n");
                     }
                     entries["manifest.txt"] = Text(manifest.ToString());
-                    packs[$"{pack}{from}.zip"] = Zip(entries);
+                    packs[$"{pack}{from}.zip"] = Zip(entries, CompressionMethod.Deflated);
                 }
-            File.WriteAllBytes(Path.Combine(dir, "update.dat"), Zip(packs));
+            File.WriteAllBytes(Path.Combine(dir, "update.dat"), Zip(packs, CompressionMethod.Stored));
         }
 
         // Starts MacPatcher.exe beside update.dat and answers each window by its title in turn, then waits for the end.
@@ -365,14 +365,14 @@ namespace MacPatcher.Tests
             return compressed.ToArray();
         }
 
-        // A zip whose entries are stored, as GeneratePatchData needs for the packs in update.dat
-        static byte[] Zip(Dictionary<string, byte[]> entries)
+        // A zip; update.dat stores its packs, as GeneratePatchData needs, and a pack may deflate its entries
+        static byte[] Zip(Dictionary<string, byte[]> entries, CompressionMethod method)
         {
             var zip = new MemoryStream();
             using (var output = new ZipOutputStream(zip) { IsStreamOwner = false })
                 foreach (var (name, bytes) in entries)
                 {
-                    output.PutNextEntry(new ZipEntry(name) { CompressionMethod = CompressionMethod.Stored });
+                    output.PutNextEntry(new ZipEntry(name) { CompressionMethod = method });
                     output.Write(bytes);
                 }
             return zip.ToArray();

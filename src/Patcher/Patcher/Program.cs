@@ -882,7 +882,7 @@ namespace MacPatcher
 
         public static byte[] ReadFully(Stream input)
         {
-            using (MemoryStream ms = new MemoryStream((int)input.Length))
+            using (MemoryStream ms = new MemoryStream(input.CanSeek ? (int)input.Length : 0))
             {
                 input.CopyTo(ms);
                 return ms.ToArray();
