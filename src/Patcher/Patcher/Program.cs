@@ -272,14 +272,13 @@ namespace MacPatcher
 
                 if (currentIndex != -1)
                 {
-                    var filename = fileName;
                     var diff = patch.Diffs[currentIndex];
                     var hash = patch.DiffHashes[currentIndex];
                     var packMode =  patch.DiffPackModes[currentIndex];
 
-                    string targetFilePath = GetInstallFilePath(filename);
+                    string targetFilePath = GetInstallFilePath(fileName);
                     FileStream currentFile = new FileStream(targetFilePath, FileMode.Open, FileAccess.Read);
-                    string tempFilePath = Path.GetTempPath() + Path.GetFileName(filename) + ".tmp";
+                    string tempFilePath = Path.GetTempPath() + Path.GetFileName(fileName) + ".tmp";
                     FileStream tempFile = new FileStream(tempFilePath, FileMode.Create, FileAccess.ReadWrite);
 
                     activeTempFiles.Add(tempFilePath);
@@ -329,7 +328,7 @@ namespace MacPatcher
                     if (!simulationOnly && tempFileStringHash != hash)
                     {
                         File.Delete(tempFilePath);
-                        patchingError = string.Format("Integrity check failed for \"{0}\". This file may have been corrupted or modified by the user.", filename);
+                        patchingError = string.Format("Integrity check failed for \"{0}\". This file may have been corrupted or modified by the user.", fileName);
                         return;
                     }
                     
@@ -449,10 +448,9 @@ namespace MacPatcher
                         if (!simulationOnly)
                         {
                             File.Delete(targetFilePath);
-                            string newFilePath = targetFilePath;
-                            File.Move(tempFilePath, newFilePath);
+                            File.Move(tempFilePath, targetFilePath);
                             if (markExe == true)
-                                RuntimeHelper.MarkAsExecutable(newFilePath);
+                                RuntimeHelper.MarkAsExecutable(targetFilePath);
                         }
                         else
                         {
@@ -539,8 +537,7 @@ namespace MacPatcher
 
                     completedTasksKeys.ForEach(x =>
                         {
-                            Task temp = activeFilePatchTasks[x];
-                            temp.Dispose();
+                            activeFilePatchTasks[x].Dispose();
 
                             completedFilePatches.Add(x);
                             activeFilePatchTasks.Remove(x);
@@ -676,11 +673,10 @@ namespace MacPatcher
         {
             // Find starting index
             string appHashDLL = PlatformInfo.ActualAppPath + PlatformInfo.HashFilePath;
-            byte[] existingHash = new byte[0];
+            byte[] existingHash;
             using (FileStream md5Stream = new FileStream(appHashDLL, FileMode.Open, FileAccess.Read))
             {
-                var md5 = sharedMD5Hash;
-                existingHash = md5.ComputeHash(md5Stream);
+                existingHash = sharedMD5Hash.ComputeHash(md5Stream);
             }
 
             string curHash = BitConverter.ToString(existingHash).Replace("-", string.Empty).ToUpper();
