@@ -301,9 +301,9 @@ namespace MacPatcher
                         List<MemoryStream> openStreams = new List<MemoryStream>();
                         Func<Stream> fileStreamOpener = () =>
                         {
-                            MemoryStream _ = new MemoryStream(diff);
-                            openStreams.Add(_);
-                            return _;
+                            MemoryStream patchStream = new MemoryStream(diff);
+                            openStreams.Add(patchStream);
+                            return patchStream;
                         };
                         BsDiff.BinaryPatchUtility.Apply(currentFile, fileStreamOpener, tempFile);
                         foreach (MemoryStream ms in openStreams)
@@ -414,9 +414,9 @@ namespace MacPatcher
                             List<MemoryStream> openStreams = new List<MemoryStream>();
                             Func<Stream> fileStreamOpener = () =>
                             {
-                                MemoryStream _ = new MemoryStream(diff);
-                                openStreams.Add(_);
-                                return _;
+                                MemoryStream patchStream = new MemoryStream(diff);
+                                openStreams.Add(patchStream);
+                                return patchStream;
                             };
                             BsDiff.BinaryPatchUtility.Apply(currentFile, fileStreamOpener, tempFile);
                             foreach (MemoryStream ms in openStreams)
