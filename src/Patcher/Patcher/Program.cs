@@ -584,14 +584,14 @@ namespace MacPatcher
             string currentPlatform = platform.ToString().ToLower();
             foreach (var entryKeyValuePair in entries)
             {
-                string list = entryKeyValuePair.Key;
+                string packName = entryKeyValuePair.Key;
                 Stream stream = entryKeyValuePair.Value;
 
-                if (list.StartsWith(currentPlatform))
+                if (packName.StartsWith(currentPlatform))
                 {
-                    ZipFile listZip = new ZipFile(stream);
-                    var manifestEntry = listZip.GetEntry("manifest.txt");
-                    Stream manifestStream = listZip.GetInputStream(manifestEntry);
+                    ZipFile packZip = new ZipFile(stream);
+                    var manifestEntry = packZip.GetEntry("manifest.txt");
+                    Stream manifestStream = packZip.GetInputStream(manifestEntry);
 
                     string manifest = "";
                     using (StreamReader sr = new StreamReader(manifestStream))
@@ -620,7 +620,7 @@ namespace MacPatcher
                         PackModes packMode = (PackModes)(int.Parse(entryParts[3].Trim()));
                         bool markExe = entryParts.Length >= 5 ? (entryParts[4].Trim() == "X") : false;
 
-                        Stream fileStream = listZip.GetInputStream(listZip.GetEntry(sourcePath));
+                        Stream fileStream = packZip.GetInputStream(packZip.GetEntry(sourcePath));
                         byte[] bytes;
                         using (fileStream)
                             bytes = ReadFully(fileStream);
@@ -636,7 +636,7 @@ namespace MacPatcher
                         totalPatchActions++;
                     }
 
-                    listZip.Close();
+                    packZip.Close();
                 }
             }
 
