@@ -34,7 +34,7 @@ namespace MacPatcher
         public static void MarkAsExecutable(string path)
         {
             uint attributes = (uint)File.GetAttributes(path);
-            attributes |= (uint)0x80000000L;
+            attributes |= 0x80000000;
 
             File.SetAttributes(path, (FileAttributes)attributes);
         }
